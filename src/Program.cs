@@ -1,0 +1,23 @@
+using System;
+using System.Windows.Forms;
+using CalneLia_Common;
+using static CalneLia_Common.Common;
+
+namespace EvvoTo
+{
+    static class Program
+    {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        [STAThread]
+        static void Main()
+        {
+
+            // The Update form's Load handler performs the whole update.
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new Update());
+        }
+    }
+}
