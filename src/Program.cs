@@ -17,7 +17,14 @@ namespace EvvoTo
             // The Update form's Load handler performs the whole update.
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new Update());
+            try
+            {
+                Application.Run(new Update());
+            }
+            catch (ObjectDisposedException)
+            {
+                // Mono: the form closes itself in its Load handler before it is shown.
+            }
         }
     }
 }
