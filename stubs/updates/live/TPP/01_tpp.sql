@@ -1,0 +1,1 @@
+INSERT INTO qms_update (release, system) VALUES ('live', 'TPP');
