@@ -181,14 +181,12 @@ namespace EvvoTo
                         pgPort = 5440;
                     }
 
-                    //Stop PostGres
-                    LoggingCol(stopPostGres());
-
                     //Stop Regulator so Guardian doesn't restart PG
                     LoggingCol(StopService("EvmeriaRegulator", 3, 5 * 1000));
-                    // Stopped after PostGres. The comment above gives the reason: while Regulator
-                    // runs, Guardian can restart PG.
                     LoggingCol(checkServiceStatus("EvmeriaRegulator", 3));
+
+                    //Stop PostGres
+                    LoggingCol(stopPostGres());
 
                     //get schema name:
                     string pgschema = getPgSchemaName(ClinSysID);
@@ -337,27 +335,22 @@ namespace EvvoTo
                     // Create a file to write to.
                     using (StreamWriter sw = File.CreateText(path))
                     {
-                        // Only the first entry creates the file. That entry is written without the
-                        // FAILED marker and is not added to errorMessages.
                         sw.WriteLine(DateTime.Now + " - Log started");
-                        sw.WriteLine(DateTime.Now + " - " + eventStr + ": " + messageStr);
                     }
                 }
-                else
+
+                // Every entry, the first included, is appended, making the file longer over time
+                // if it is not deleted.
+                using (StreamWriter sw = File.AppendText(path))
                 {
-                    // Otherwise the text is appended, making the file longer over time
-                    // if it is not deleted.
-                    using (StreamWriter sw = File.AppendText(path))
+                    if (success)
                     {
-                        if (success)
-                        {
-                            sw.WriteLine(DateTime.Now + " - " + eventStr + ": " + messageStr);
-                        }
-                        else
-                        {
-                            sw.WriteLine(DateTime.Now + " - " + eventStr + ": ***FAILED*** " + messageStr);
-                            errorMessages += Environment.NewLine + "-------------------------------------" + DateTime.Now + " - " + eventStr + ": ***FAILED*** " + messageStr;
-                        }
+                        sw.WriteLine(DateTime.Now + " - " + eventStr + ": " + messageStr);
+                    }
+                    else
+                    {
+                        sw.WriteLine(DateTime.Now + " - " + eventStr + ": ***FAILED*** " + messageStr);
+                        errorMessages += Environment.NewLine + "-------------------------------------" + DateTime.Now + " - " + eventStr + ": ***FAILED*** " + messageStr;
                     }
                 }
             }

@@ -16,7 +16,8 @@ namespace EvvoTo.Tests
     {
         static readonly string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
         static readonly string machine = "/tmp/evvoto-machine";
-        static readonly string logFile = Path.Combine(root, "src/bin/Debug/net48/CalneLia.log");
+        static readonly string exeFolder = Path.Combine(root, "src/bin/Debug/net48/");
+        static readonly string logFile = exeFolder + "CalneLia.log";
 
         static UpdateTests()
         {
@@ -32,6 +33,14 @@ namespace EvvoTo.Tests
             var info = new ProcessStartInfo(root + "/stubs/practice", id + " " + switches) { UseShellExecute = false };
             if (updateServer != null) info.EnvironmentVariables["UPDATE_SERVER"] = updateServer;
             return Process.Start(info);
+        }
+
+        static void Up()
+        {
+            using (Process practice = Process.Start(root + "/stubs/practice", "27 up"))
+            {
+                practice.WaitForExit();
+            }
         }
 
         static string Run(int id, string switches = "")
@@ -73,6 +82,7 @@ namespace EvvoTo.Tests
             string log = Run(27);
 
             Assert.Contains("Overall result = SUCCESS", log);
+            Assert.True(log.IndexOf("sc stop: EvmeriaRegulator is STOPPED") < log.IndexOf("sc stop: postgresql is STOPPED"));
             Assert.Equal("live ALL, live EMIS", Updates("emis"));
             Assert.All(new[] { "EvmeriaRegulator", "EvmeriaDataCollection", "EvmeriaGuardian" }, service => Assert.Equal("RUNNING", Machine("services/" + service).Trim()));
             Assert.Contains("localport=5432", Machine("firewall.rules"));
@@ -141,6 +151,22 @@ namespace EvvoTo.Tests
         }
 
         [Fact]
+        public void FailedFirstStepIsMarkedAndListed()
+        {
+            Up();
+            string values = machine + "/registry/LocalMachine/software/evmeria/values.xml";
+            File.WriteAllLines(values, File.ReadAllLines(values).Where(line => !line.Contains("NatCode")));
+            File.Delete(logFile);
+            var info = new ProcessStartInfo("xvfb-run", "-a mono " + exeFolder + "EvvoTo.exe") { UseShellExecute = false };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            Process.Start(info).WaitForExit();
+
+            string log = File.ReadAllText(logFile);
+            Assert.Contains("getNatCode: ***FAILED***", log);
+            Assert.Contains("getNatCode: ***FAILED***", log.Substring(log.IndexOf("ERRORS listed above")));
+        }
+
+        [Fact]
         public void MissingConfigStopsNothing()
         {
             using (Process process = Start(27, "", "http://127.0.0.1:18080/nowhere/"))
@@ -195,10 +221,7 @@ namespace EvvoTo.Tests
         [Fact]
         public void RunDownloadedPGSQLFilesReportsAFailedFile()
         {
-            using (Process practice = Process.Start(root + "/stubs/practice", "27 up"))
-            {
-                practice.WaitForExit();
-            }
+            Up();
             string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QMS/bad/ALL/01_bad.sql");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file, "SELECT * FROM no_such_table;");
