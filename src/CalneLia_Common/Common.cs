@@ -132,7 +132,7 @@ namespace CalneLia_Common
         {
             return run("checkVersion", null, log =>
             {
-                XElement release = config.Root.Elements("Release").FirstOrDefault(r => QA ? (string)r.Attribute("type") == "qa" : (string)r.Attribute("version") == productVersion);
+                XElement release = QA ? findRelease(config, "qa") : config.Root.Elements("Release").FirstOrDefault(r => (string)r.Attribute("version") == productVersion);
                 if (release == null)
                 {
                     log.Add("checkVersion", "No " + (QA ? "qa release" : "release for version " + productVersion) + " in the config", false);
