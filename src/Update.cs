@@ -77,12 +77,15 @@ namespace EvvoTo
                     try
                     {
                         // For "/retries=5" this leaves "/5", which fails to parse. The catch then
-                        // strips the whole "/retries=" prefix, leaving "5".
+                        // strips the whole "/retries=" prefix, leaving "5"; no number keeps the default.
                         retries = int.Parse(s.ToLower().Replace("retries=", ""));
                     }
                     catch
                     {
-                        retries = int.Parse(s.ToLower().Replace("/retries=", ""));
+                        if (int.TryParse(s.ToLower().Replace("/retries=", ""), out int parsed))
+                        {
+                            retries = parsed;
+                        }
                     }
                 }
             }
@@ -308,8 +311,8 @@ namespace EvvoTo
             }
             catch(Exception ex)
             {
-                // Any exception during reporting ends the program without writing the completion
-                // entries.
+                // Any exception during reporting is logged as a failure and ends the program.
+                Logging("WebServiceUpdate", "ERROR: " + ex.Message, false, false);
                 Application.Exit();
                 this.Close();
             }
