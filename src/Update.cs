@@ -390,12 +390,7 @@ namespace EvvoTo
             // Iterates a snapshot copy of the collection.
             foreach (Common.LoggingObj loggingObj in loggingCol.ToList())
             {
-                string eventStr = loggingObj.EventStr;
-                string messageStr = loggingObj.MessageStr;
-                bool success = loggingObj.Success;
-                bool returnToDash = loggingObj.ReturnToDash;
-
-                Logging(eventStr, messageStr, success, returnToDash);
+                Logging(loggingObj.EventStr, loggingObj.MessageStr, loggingObj.Success, loggingObj.ReturnToDash);
                 Refresh(); //allow for updates in the log
             }
         }
