@@ -194,7 +194,7 @@ namespace EvvoTo
                     //get schema name:
                     string pgschema = getPgSchemaName(ClinSysID);
 
-                    //Write pghba.conf
+                    //Write pg_hba.conf
                     LoggingCol(updatePghbaConf(machineIPList, pgschema));
 
                     //firewall rule for postgres
